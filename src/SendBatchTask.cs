@@ -74,7 +74,7 @@ namespace Elravan.Server
 
             Tracer.Log(sb, TagType.Processing);
 
-            _request = new BatchRequest(_sessionId, _batch, tryFix: false, ignoreErrors: _unsent);
+            _request = new BatchRequest(_sessionId, _batch, includeDescription: false, unsent: _unsent);
             _request.Complete += OnNormalBatchRequestComplete;
             _request.Error += OnBatchRequestError;
             _request.Start();
@@ -116,9 +116,9 @@ namespace Elravan.Server
                 switch (Result.Error)
                 {
                     case ServerError.HashMismatch:
-                        // The retry asks the server to fix the hash; its completion goes to the
+                        // The retry sends the items with their descriptions; its completion goes to the
                         // error path, so the batch is never reported as successful.
-                        _request = new BatchRequest(_sessionId, _batch, tryFix: true, ignoreErrors: _unsent);
+                        _request = new BatchRequest(_sessionId, _batch, includeDescription: true, unsent: _unsent);
                         _request.Complete += OnBatchRequestError;
                         _request.Error += OnBatchRequestError;
                         _request.Start();
@@ -130,7 +130,7 @@ namespace Elravan.Server
                         // is reported.
                         if (_clanLockedRetries < 5)
                         {
-                            _request = new BatchRequest(_sessionId, _batch, tryFix: false, ignoreErrors: _unsent);
+                            _request = new BatchRequest(_sessionId, _batch, includeDescription: false, unsent: _unsent);
                             _request.Complete += OnNormalBatchRequestComplete;
                             _request.Error += OnBatchRequestError;
                             _request.Start();
@@ -150,7 +150,7 @@ namespace Elravan.Server
                         // Turns off time stamping for all later requests before resending the same
                         // batch.
                         HttpRequest.DiableAddingTimeGlobal();
-                        _request = new BatchRequest(_sessionId, _batch, tryFix: false, ignoreErrors: _unsent);
+                        _request = new BatchRequest(_sessionId, _batch, includeDescription: false, unsent: _unsent);
                         _request.Complete += OnNormalBatchRequestComplete;
                         _request.Error += OnBatchRequestError;
                         _request.Start();
