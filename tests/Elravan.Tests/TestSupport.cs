@@ -1,15 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
-using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using System.Threading.Tasks;
-using System.Web;
 using Elravan.Common;
 using Elravan.Network;
 using Elravan.Server;
+using GameServer;
 using Xunit;
 
 // HttpRequest keeps static state (the helper, the common handler, the createTime switch).
@@ -66,28 +64,28 @@ namespace Elravan.Tests
     }
 
     /// <summary>
-    /// A loopback HttpListener that answers each request with the next scripted reply ({} once
-    /// the script runs out) and keeps the path and form of each request.
+    /// A loopback listener that answers each request with the next scripted reply ({} once the
+    /// script runs out) and keeps the path and form of each request.
     /// </summary>
     public sealed class ScriptedServer : IDisposable
     {
-        private readonly HttpListener _listener = new HttpListener();
+        private readonly FormListener _listener;
         private readonly Queue<Tuple<int, string>> _replies = new Queue<Tuple<int, string>>();
         private readonly List<Tuple<string, NameValueCollection>> _requests = new List<Tuple<string, NameValueCollection>>();
 
         public ScriptedServer(params string[] bodies)
         {
-            Url = "http://127.0.0.1:" + FreePort() + "/";
-            _listener.Prefixes.Add(Url);
-            _listener.Start();
             foreach (var body in bodies)
             {
                 Reply(200, body);
             }
-            Task.Run(Serve);
+            _listener = new FormListener(FreePort(), Answer);
         }
 
-        public string Url { get; private set; }
+        public string Url
+        {
+            get { return _listener.Url; }
+        }
 
         public void Reply(int status, string body)
         {
@@ -104,7 +102,7 @@ namespace Elravan.Tests
         {
             lock (_requests)
             {
-                return _requests.FindAll(r => r.Item1 == "/" + path).ConvertAll(r => r.Item2);
+                return _requests.FindAll(r => r.Item1 == path).ConvertAll(r => r.Item2);
             }
         }
 
@@ -117,44 +115,21 @@ namespace Elravan.Tests
             return port;
         }
 
-        private async Task Serve()
+        private Tuple<int, string> Answer(string path, NameValueCollection form)
         {
-            while (_listener.IsListening)
+            lock (_requests)
             {
-                HttpListenerContext context;
-                try
-                {
-                    context = await _listener.GetContextAsync();
-                }
-                catch (Exception)
-                {
-                    return;
-                }
-
-                using (var reader = new StreamReader(context.Request.InputStream))
-                {
-                    var form = HttpUtility.ParseQueryString(await reader.ReadToEndAsync());
-                    lock (_requests)
-                    {
-                        _requests.Add(Tuple.Create(context.Request.Url.AbsolutePath, form));
-                    }
-                }
-
-                Tuple<int, string> reply;
-                lock (_replies)
-                {
-                    reply = _replies.Count > 0 ? _replies.Dequeue() : Tuple.Create(200, "{}");
-                }
-                var bytes = Encoding.UTF8.GetBytes(reply.Item2);
-                context.Response.StatusCode = reply.Item1;
-                await context.Response.OutputStream.WriteAsync(bytes, 0, bytes.Length);
-                context.Response.Close();
+                _requests.Add(Tuple.Create(path, form));
+            }
+            lock (_replies)
+            {
+                return _replies.Count > 0 ? _replies.Dequeue() : Tuple.Create(200, "{}");
             }
         }
 
         public void Dispose()
         {
-            _listener.Close();
+            _listener.Dispose();
         }
     }
 
