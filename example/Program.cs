@@ -53,7 +53,7 @@ namespace Example
             HttpRequest.SetHelper(new ExampleHelper(args.Length > 0 ? args[0] : "http://127.0.0.1:5080/"));
 
             var register = new RegisterRequest("example-player", "example-sig");
-            Run(register, register.Start);
+            Run(register);
             Print("register", register.ResponseBody);
 
             var queue = new ProcessingQueue(10, register.Result.UserId, register.Result.AuthKey);
@@ -86,7 +86,7 @@ namespace Example
             Print("server command", command.Response);
 
             var info = new PlayerInfoRequest<Dictionary<string, object>>(new[] { register.Result.UserId });
-            Run(info, info.Start);
+            Run(info);
             Print("player info", info.ResponseBody);
         }
 
@@ -102,12 +102,12 @@ namespace Example
             task.Error += t => done();
         }
 
-        private static void Run<T>(ITask<T> task, Action start)
+        private static void Run<T>(ITask<T> task)
         {
             Run(done =>
             {
                 Ends(task, done);
-                start();
+                task.Start();
             });
         }
 
