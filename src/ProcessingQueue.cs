@@ -182,7 +182,7 @@ namespace Elravan.Server
         public SendInitTask SendInit(bool sendBatch, string logicBuildId)
         {
             if (sendBatch)
-                SendBatch(true, false);
+                SendBatch(true, true);
 
             // Each call creates another timer; allowsDuplicates lets repeated inits each schedule
             // one.

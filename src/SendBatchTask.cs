@@ -130,6 +130,7 @@ namespace Elravan.Server
                         // is reported.
                         if (_clanLockedRetries < 5)
                         {
+                            Result = null;
                             _request = new BatchRequest(_sessionId, _batch, includeDescription: false, unsent: _unsent);
                             _request.Complete += OnNormalBatchRequestComplete;
                             _request.Error += OnBatchRequestError;
@@ -141,15 +142,17 @@ namespace Elravan.Server
                         }
                         break;
 
-                    // Neither Complete nor Error fires and consumed items are not cleared, so the
-                    // task stays unfinished.
+                    // Reported like any other server error: consumed items are cleared and Error
+                    // fires.
                     case ServerError.DuplicatedCommandId:
+                        OnBatchRequestError(request);
                         break;
 
                     case ServerError.LongDeliveryTime:
                         // Turns off time stamping for all later requests before resending the same
                         // batch.
                         HttpRequest.DiableAddingTimeGlobal();
+                        Result = null;
                         _request = new BatchRequest(_sessionId, _batch, includeDescription: false, unsent: _unsent);
                         _request.Complete += OnNormalBatchRequestComplete;
                         _request.Error += OnBatchRequestError;

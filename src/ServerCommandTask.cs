@@ -105,6 +105,8 @@ namespace Elravan.Server
             int commandId;
             long commandTime;
             _getParams(out commandId, out commandTime);
+            // A retry starts without the error code of the attempt before it.
+            Result = null;
 
             // A new request per attempt; the old one's handlers were already removed in
             // OnRequestComplete or OnRequestError.

@@ -36,7 +36,7 @@ namespace Server
         protected void ProcessDoneEvent(bool keepGoing)
         {
             // Once any handler reports false, keepProcessing stays false for the rest of the
-            // chain.
+            // chain, until the next Handle call.
             _keepProcessing = keepGoing && _keepProcessing;
 
             if (HandleDone != null)
@@ -51,6 +51,7 @@ namespace Server
         public void Handle(Elravan.Server.HttpRequest request)
         {
             _request = request;
+            _keepProcessing = true;
 
             if (_innerHandler != null)
             {

@@ -16,19 +16,20 @@ namespace Elravan.Tests
         {
             private readonly string _name;
             private readonly List<string> _log;
-            private readonly bool _keepGoing;
 
             public LoggingHandler(string name, List<string> log, bool keepGoing = true)
             {
                 _name = name;
                 _log = log;
-                _keepGoing = keepGoing;
+                KeepGoing = keepGoing;
             }
+
+            public bool KeepGoing { get; set; }
 
             protected override void ProcessAction(HttpRequest request)
             {
                 _log.Add(_name);
-                ProcessDoneEvent(_keepGoing);
+                ProcessDoneEvent(KeepGoing);
             }
         }
 
@@ -74,7 +75,7 @@ namespace Elravan.Tests
         }
 
         [Fact]
-        public void SetHandler_takes_precedence_and_a_false_report_keeps_Complete_from_firing()
+        public void SetHandler_takes_precedence_and_a_false_report_keeps_Complete_from_firing_that_request_only()
         {
             using (var server = new ScriptedServer())
             {
@@ -82,7 +83,8 @@ namespace Elravan.Tests
                 var log = new List<string>();
                 HttpRequest.SetCommonHandler(new LoggingHandler("common", log));
                 var own = new LoggingHandler("own", log);
-                own.AddHandler(new LoggingHandler("refusing", log, keepGoing: false));
+                var refusing = new LoggingHandler("refusing", log, keepGoing: false);
+                own.AddHandler(refusing);
                 var request = new StatusRequest(null);
                 request.SetHandler(own);
                 request.Complete += r => log.Add("complete");
@@ -93,6 +95,11 @@ namespace Elravan.Tests
                 System.Threading.Thread.Sleep(200);
 
                 Assert.Equal(new[] { "refusing", "own" }, log);
+
+                refusing.KeepGoing = true;
+                var next = new StatusRequest(null);
+                next.SetHandler(own);
+                Assert.True(Wait.Ended(next, start: true));
             }
         }
 

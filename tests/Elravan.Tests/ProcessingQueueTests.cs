@@ -206,7 +206,7 @@ namespace Elravan.Tests
         }
 
         [Fact]
-        public void ClanLocked_is_sent_again_up_to_five_times_then_ends_in_Error()
+        public void ClanLocked_is_sent_again_up_to_five_times_then_ends_in_Error_and_a_retry_drops_its_code()
         {
             using (var server = new ScriptedServer())
             {
@@ -223,6 +223,12 @@ namespace Elravan.Tests
                 Assert.Equal(new[] { "error" }, events.After(1));
                 Assert.Equal(5, server.Forms("batch").Count);
                 Assert.Equal(ServerError.ClanLocked, batch.Result.Error);
+
+                // The sixth ClanLocked goes to a command, whose retry then fails in transport.
+                server.Reply(500, "down");
+                var command = queue.SendServerCommand(NextCommand, "buy", "{}");
+                Assert.Equal(new[] { "error", "complete", "complete", "error" }, events.After(4));
+                Assert.Equal(ServerError.UnknownError, command.Result.Error);
             }
         }
 
@@ -247,7 +253,7 @@ namespace Elravan.Tests
         }
 
         [Fact]
-        public void DuplicatedCommandId_leaves_the_batch_unfinished()
+        public void DuplicatedCommandId_ends_the_batch_in_Error_and_clears_its_items()
         {
             using (var server = new ScriptedServer("{\"error\":16}"))
             {
@@ -255,12 +261,13 @@ namespace Elravan.Tests
                 var events = new Events(queue);
                 queue.AddBatchItem(Item("a"));
 
-                queue.SendBatch();
-                Wait.For(() => server.Forms("batch").Count == 1);
-                Thread.Sleep(300);
+                var batch = queue.SendBatch();
+                Assert.Equal(new[] { "error" }, events.After(1));
+                queue.SendPing();
 
-                Assert.Empty(events.Log);
-                Assert.Single(queue.GetRunningTasks());
+                Assert.Equal(new[] { "error", "complete" }, events.After(2));
+                Assert.Equal(ServerError.DuplicatedCommandId, batch.Result.Error);
+                Assert.Equal("[]", server.Forms("batch")[1]["batch"]);
             }
         }
 
@@ -274,9 +281,9 @@ namespace Elravan.Tests
                 var events = new Events(queue);
                 queue.AddBatchItem(Item("a"));
 
-                queue.SendBatch();
+                var batch = queue.SendBatch();
                 Assert.Equal(new[] { "complete" }, events.After(1));
-                queue.SendServerCommand(NextCommand, "buy", "{}");
+                var command = queue.SendServerCommand(NextCommand, "buy", "{}");
 
                 Assert.Equal(new[] { "complete", "complete", "complete" }, events.After(3));
                 var batches = server.Forms("batch");
@@ -286,6 +293,8 @@ namespace Elravan.Tests
                 Assert.Null(batches[1]["createTime"]);
                 Assert.Equal(2, commands.Count);
                 Assert.All(commands, form => Assert.Null(form["createTime"]));
+                Assert.Null(batch.Result);
+                Assert.Null(command.Result);
             }
         }
 
