@@ -325,7 +325,7 @@ namespace Elravan.Server
         /// If the handler reports false, both callbacks are cleared, so this request signals
         /// neither completion nor error.
         /// </summary>
-        private void RespHandlerOnHandleDone(bool b)
+        private void RespHandlerOnHandleDone(bool keepProcessing)
         {
             if (_respHandler != null)
             {
@@ -336,7 +336,7 @@ namespace Elravan.Server
                 _commonRespHandler.HandleDone -= RespHandlerOnHandleDone;
             }
 
-            if (b)
+            if (keepProcessing)
             {
                 if (Complete != null)
                 {

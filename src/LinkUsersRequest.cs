@@ -38,7 +38,7 @@ namespace Elravan.Server
             get
             {
                 return _infos ??
-                    (_infos = Result.Error != 0 ? new Dictionary<string, Dictionary<string, string>>() : JsonReader.Deserialize<Dictionary<string, Dictionary<string, string>>>(_loader.RawData));
+                    (_infos = Result.Error != ServerError.None ? new Dictionary<string, Dictionary<string, string>>() : JsonReader.Deserialize<Dictionary<string, Dictionary<string, string>>>(_loader.RawData));
             }
         }
 

@@ -128,7 +128,7 @@ namespace Elravan.Server
                         _clanLockedRetries++;
                         // Up to four more tries after the first ClanLocked reply, then the error
                         // is reported.
-                        if (_clanLockedRetries < 5)
+                        if (_clanLockedRetries < ServerCommandTask.MaxClanLockedRetries)
                         {
                             Result = null;
                             _request = new BatchRequest(_sessionId, _batch, includeDescription: false, unsent: _unsent);

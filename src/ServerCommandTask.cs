@@ -24,7 +24,7 @@ namespace Elravan.Server
         /// <summary>
         /// A ClanLocked reply is retried up to four times; the fifth one is treated as an error.
         /// </summary>
-        private const int MaxClanLockedRetries = 5;
+        internal const int MaxClanLockedRetries = 5;
 
         private readonly string _sessionId;
         private GetServerCommandParams _getParams;
