@@ -10,7 +10,7 @@ using Xunit;
 namespace Elravan.Tests
 {
     /// <summary>
-    /// Jobs 1 to 10: each request class sent to the stand-in game server.
+    /// Each request class sent to the stand-in game server.
     /// </summary>
     public class AccountRequestTests : IDisposable
     {

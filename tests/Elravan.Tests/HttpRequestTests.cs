@@ -55,7 +55,7 @@ namespace Elravan.Tests
         }
     
         [Fact]
-        public void Job16_a_common_handler_chain_runs_innermost_first_then_the_request_completes()
+        public void A_common_handler_chain_runs_innermost_first_then_the_request_completes()
         {
             using (var server = new ScriptedServer())
             {
@@ -104,7 +104,7 @@ namespace Elravan.Tests
         }
 
         [Fact]
-        public void Job17_a_failed_load_is_sent_again_MaxRetries_times_after_the_delay_then_ends_in_ServerError()
+        public void A_failed_load_is_sent_again_MaxRetries_times_after_the_delay_then_ends_in_ServerError()
         {
             using (var server = new ScriptedServer())
             {

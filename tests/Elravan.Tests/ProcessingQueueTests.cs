@@ -10,8 +10,8 @@ using Xunit;
 namespace Elravan.Tests
 {
     /// <summary>
-    /// Jobs 11 to 15 through ProcessingQueue: each job against the stand-in game server, and the
-    /// rules they rest on against a scripted listener.
+    /// The work of ProcessingQueue against the stand-in game server, and the rules it rests on
+    /// against a scripted listener.
     /// </summary>
     public class ProcessingQueueTests
     {
@@ -117,7 +117,7 @@ namespace Elravan.Tests
         }
 
         [Fact]
-        public void Job11_SendInit_starts_a_session_that_a_new_queue_sends_with()
+        public void SendInit_starts_a_session_that_a_new_queue_sends_with()
         {
             using (var server = new StandInServer(ScriptedServer.FreePort()))
             {
@@ -148,7 +148,7 @@ namespace Elravan.Tests
         }
 
         [Fact]
-        public void Job12_stored_items_go_by_themselves_at_batchSize_and_a_ping_goes_empty()
+        public void Stored_items_go_by_themselves_at_batchSize_and_a_ping_goes_empty()
         {
             using (var server = new StandInServer(ScriptedServer.FreePort()))
             {
@@ -316,7 +316,7 @@ namespace Elravan.Tests
         }
 
         [Fact]
-        public void Job13_a_switch_reports_started_then_complete_and_moves_the_player()
+        public void A_switch_reports_started_then_complete_and_moves_the_player()
         {
             using (var server = new StandInServer(ScriptedServer.FreePort()))
             {
@@ -348,7 +348,7 @@ namespace Elravan.Tests
         }
 
         [Fact]
-        public void Job14_a_server_command_answers_and_a_taken_command_id_ends_in_Error_after_a_batch()
+        public void A_server_command_answers_and_a_taken_command_id_ends_in_Error_after_a_batch()
         {
             using (var server = new StandInServer(ScriptedServer.FreePort()))
             {
@@ -395,7 +395,7 @@ namespace Elravan.Tests
         }
 
         [Fact]
-        public void Job15_local_work_runs_in_queue_order_with_services_ahead_and_their_flush_after()
+        public void Local_work_runs_in_queue_order_with_services_ahead_and_their_flush_after()
         {
             using (var server = new ScriptedServer())
             {
